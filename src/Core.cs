@@ -37,7 +37,7 @@ public static class Pdf {
   /// Digest is compared with the SHA-256 hex of pdfium.dll beside the program; MaxEdge caps the
   /// longest side of any raster in pixels.
   /// </summary>
-  const string Library = "pdfium.dll", Digest = "79FDC6E63B039E7B9AF841E3F83003F07493B10D0965EFE91BBA8455F70CD9D5";
+  const string Library = "pdfium.dll", Digest = "A318C39C137482DC4687C2973B7EC1C27FC1C20253CF2DC31928F922EAB89E8F";
   const DllImportSearchPath Search = DllImportSearchPath.System32 | DllImportSearchPath.AssemblyDirectory;
   const int MaxEdge = 2450;
   /// <summary>

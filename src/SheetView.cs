@@ -120,10 +120,10 @@ public class SheetView : FrameworkElement
         }
         if (Jumps) d.DrawGeometry(null, Line(Color("#D18652"), .92 * u, true), jumps);
         if (Highlight > 0)
-            foreach (Stroke s in p.Ink.Where(a => a.Line == Highlight))
+            foreach (Stroke stroke in p.Ink.Where(a => a.Line == Highlight))
             {
                 Pen w = Line(Color("#66FBC642"), Math.Max(4 * u, 1.15));
-                for (int i = 1; i < s.P.Count; i++) d.DrawLine(w, s.P[i - 1], s.P[i]);
+                for (int i = 1; i < stroke.P.Count; i++) d.DrawLine(w, stroke.P[i - 1], stroke.P[i]);
             }
     }
 

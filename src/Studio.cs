@@ -1,0 +1,216 @@
+/*
+ * Joins the main window from Main.xaml to the program's jobs. At start it reads the notebook
+ * profile and restores the draft, or opens the file named on the command line. Every change of the
+ * text lays it out again in the background (Hand.Layout, or Svg.Parse for an image document),
+ * lists the pages and builds the route of the shown page (Planner.Build) into a SheetView. Only
+ * the newest layout and route are applied: an older run is cancelled and dropped silently.
+ * Buttons show their handler's errors as a message box with the base message, as Tools does.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using Path = System.Windows.Shapes.Path;
+
+public sealed class Studio
+{
+    readonly Window w;
+    readonly TextBox editor;
+    readonly Border line;
+    readonly ProgressBar busy;
+    readonly ListBox pageList, errors;
+    readonly ScrollViewer viewport;
+    readonly Path check;
+    readonly TextBlock status, note;
+    readonly SheetView sheet = new SheetView();
+    Document doc;
+    List<InkPage> pages = new List<InkPage>();
+    Route route;
+    double zoom = 1;
+    /// <summary>
+    /// shown is the page selected before the current change; placing is set while a layout picks
+    /// the page itself, so the caret stays where it is; quiet is set while the editor is filled.
+    /// </summary>
+    int shown = -1;
+    bool placing, quiet;
+    CancellationTokenSource layout, build;
+    readonly CancellationTokenSource closing = new CancellationTokenSource();
+
+    public Studio(Window window, string[] args)
+    {
+        w = window;
+        editor = (TextBox)w.FindName("editor"); line = (Border)w.FindName("line"); busy = (ProgressBar)w.FindName("busy");
+        pageList = (ListBox)w.FindName("pages"); errors = (ListBox)w.FindName("errors"); viewport = (ScrollViewer)w.FindName("viewport");
+        check = (Path)w.FindName("check"); status = (TextBlock)w.FindName("status"); note = (TextBlock)w.FindName("note");
+        viewport.Content = sheet;
+
+        Settings profile = new Settings();
+        if (File.Exists(Files.Notebook)) { profile = Files.Json().Deserialize<Settings>(Files.Read(Files.Notebook)); Files.Validate(profile); }
+        string file = args.FirstOrDefault(a => !a.StartsWith("/"));
+        if (file == null && File.Exists(Files.Draft))
+            try { doc = Files.Load(Files.Draft, profile, false, closing.Token); } catch (Exception) { doc = null; }
+        if (doc == null) doc = new Document { Options = profile };
+
+        Motion.Quiet = args.Contains("/test") || args.Contains("/probe");
+        Motion.Buttons(w); Motion.Watch(w, busy);
+        // Under /test and /probe the window closes once it has rendered, so the exit code reports
+        // the start.
+        if (Motion.Quiet) w.ContentRendered += delegate { w.Close(); };
+        w.Closed += delegate { closing.Cancel(); Draft(); };
+
+        editor.GotFocus += delegate { Motion.Focus(line, true); };
+        editor.LostFocus += delegate { Motion.Focus(line, false); };
+        editor.TextChanged += delegate { if (quiet) return; doc.Text = editor.Text; Relayout(); };
+        pageList.SelectionChanged += delegate { Pick(); };
+        errors.SelectionChanged += delegate
+        {
+            Issue issue = errors.SelectedItem as Issue;
+            sheet.Highlight = issue == null ? -1 : issue.Line;
+            // The highlight lies on the cached backdrop, which SizeTo drops.
+            Resize();
+        };
+        viewport.SizeChanged += delegate { Resize(); };
+
+        Show();
+        Relayout();
+    }
+
+    /// <summary>
+    /// Runs fn and shows its error over the window, so an input check can stop a handler by
+    /// throwing.
+    /// </summary>
+    void Guard(Action fn)
+    {
+        try { fn(); } catch (Exception ex) { MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); }
+    }
+
+    Button On(string name, Action fn)
+    {
+        Button b = (Button)w.FindName(name);
+        b.Click += delegate { Guard(fn); };
+        return b;
+    }
+
+    /// <summary>
+    /// Cancels the previous run held in slot and returns the token of a new one.
+    /// </summary>
+    CancellationToken Renew(ref CancellationTokenSource slot)
+    {
+        if (slot != null) slot.Cancel();
+        slot = CancellationTokenSource.CreateLinkedTokenSource(closing.Token);
+        return slot.Token;
+    }
+
+    void Busy(bool on)
+    {
+        busy.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+        Motion.Loading(busy);
+    }
+
+    /// <summary>
+    /// Puts the document into the editor and the title.
+    /// </summary>
+    void Show()
+    {
+        quiet = true; editor.Text = doc.Text; quiet = false;
+        editor.IsReadOnly = doc.IsImage();
+        w.Title = doc.Name + "  ·  " + doc.Options.Profile + "  ·  Росчерк";
+    }
+
+    void Resize() { sheet.SizeTo(viewport.ActualWidth, viewport.ActualHeight, zoom); }
+
+    void Draft()
+    {
+        try { Files.Atomic(Files.Draft, Files.Json().Serialize(doc)); }
+        catch (Exception ex) { status.Text = "Черновик не сохранён. " + ex.GetBaseException().Message; }
+    }
+
+    /// <summary>
+    /// Lays the document out again off the UI thread and shows the page that holds the caret.
+    /// </summary>
+    async void Relayout()
+    {
+        CancellationToken token = Renew(ref layout);
+        Document d = doc; string text = d.Text; Settings options = d.Options;
+        Busy(true);
+        try
+        {
+            List<InkPage> result = d.IsImage()
+                ? await Task.Run(() => d.Images.Select(image => Svg.Parse(image, token)).ToList())
+                : await Task.Run(() => Hand.Layout(text, options, token));
+            if (token.IsCancellationRequested) return;
+            pages = result; shown = -1;
+            int caret = editor.CaretIndex;
+            int index = d.IsImage() ? Math.Min(Math.Max(0, d.Page), pages.Count - 1) : pages.FindIndex(p => caret >= p.Start && caret < p.End);
+            if (index < 0) index = pages.Count - 1;
+            placing = true;
+            pageList.ItemsSource = pages.Select((p, i) => "Страница " + (i + 1)).ToList();
+            pageList.SelectedIndex = index;
+            placing = false;
+            Draft();
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { if (!token.IsCancellationRequested) status.Text = ex.GetBaseException().Message; }
+        finally { if (!token.IsCancellationRequested) Busy(false); }
+    }
+
+    /// <summary>
+    /// A page chosen in the list becomes doc.Page and its route is built; a page chosen by the user
+    /// also moves the caret to the page's start.
+    /// </summary>
+    void Pick()
+    {
+        int after = pageList.SelectedIndex;
+        if (after < 0 || after >= pages.Count) return;
+        Motion.PageIndicator(pageList, shown, after);
+        shown = after; doc.Page = after;
+        if (!placing && !doc.IsImage()) editor.CaretIndex = Math.Min(editor.Text.Length, pages[after].Start);
+        Rebuild();
+    }
+
+    /// <summary>
+    /// Builds the route of the shown page off the UI thread, then draws it, lists its errors and
+    /// runs then, if given.
+    /// </summary>
+    async void Rebuild(Action then = null)
+    {
+        if (doc.Page < 0 || doc.Page >= pages.Count) return;
+        CancellationToken token = Renew(ref build);
+        InkPage page = pages[doc.Page]; Settings options = doc.Options;
+        try
+        {
+            Route q = await Task.Run(() => Planner.Build(page, options, token));
+            if (token.IsCancellationRequested) return;
+            route = q;
+            sheet.Set(q); Resize();
+            if (then != null) then();
+            errors.ItemsSource = q.Errors;
+            List<string> notes = new List<string>(page.Warnings);
+            if (!doc.IsImage()) notes.Add("Под последней строкой " + page.Remaining.ToString("0.#") + " мм");
+            if (!string.IsNullOrEmpty(doc.Note)) notes.Add(doc.Note);
+            note.Text = string.Join("  ·  ", notes);
+            if (q.Valid)
+            {
+                check.Visibility = Visibility.Visible;
+                status.Text = "Маршрут проверен · " + q.Total.ToString("0") + " мм пути";
+                Motion.Confirm(check, status);
+            }
+            else
+            {
+                check.Visibility = Visibility.Collapsed;
+                status.Text = q.Ink.Count == 0 ? "На странице нет штрихов." : "Маршрут не проходит проверку: " + string.Join("; ", q.Errors.Select(e => e.Message));
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            if (token.IsCancellationRequested) return;
+            route = null; sheet.Set(null); errors.ItemsSource = null; check.Visibility = Visibility.Collapsed;
+            status.Text = ex.GetBaseException().Message;
+        }
+    }
+}
