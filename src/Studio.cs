@@ -4,16 +4,19 @@
  * text lays it out again in the background (Hand.Layout, or Svg.Parse for an image document),
  * lists the pages and builds the route of the shown page (Planner.Build) into a SheetView. Only
  * the newest layout and route are applied: an older run is cancelled and dropped silently.
+ * Settings change only through a checked copy (Take), which is then saved as the profile.
  * Buttons show their handler's errors as a message box with the base message, as Tools does.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using Path = System.Windows.Shapes.Path;
 
 public sealed class Studio
@@ -26,6 +29,8 @@ public sealed class Studio
     readonly ScrollViewer viewport;
     readonly Path check;
     readonly TextBlock status, note;
+    readonly Panel form, switches;
+    readonly CheckBox trace;
     readonly SheetView sheet = new SheetView();
     Document doc;
     List<InkPage> pages = new List<InkPage>();
@@ -37,7 +42,12 @@ public sealed class Studio
     /// </summary>
     int shown = -1;
     bool placing, quiet;
-    CancellationTokenSource layout, build;
+    CancellationTokenSource layout, build, load;
+    /// <summary>
+    /// show puts doc.Options into the settings form; read parses the form into a copy.
+    /// </summary>
+    Action show = delegate { };
+    Action<Settings> read = delegate { };
     readonly CancellationTokenSource closing = new CancellationTokenSource();
 
     public Studio(Window window, string[] args)
@@ -46,6 +56,7 @@ public sealed class Studio
         editor = (TextBox)w.FindName("editor"); line = (Border)w.FindName("line"); busy = (ProgressBar)w.FindName("busy");
         pageList = (ListBox)w.FindName("pages"); errors = (ListBox)w.FindName("errors"); viewport = (ScrollViewer)w.FindName("viewport");
         check = (Path)w.FindName("check"); status = (TextBlock)w.FindName("status"); note = (TextBlock)w.FindName("note");
+        form = (Panel)w.FindName("form"); switches = (Panel)w.FindName("switches"); trace = (CheckBox)w.FindName("trace");
         viewport.Content = sheet;
 
         Settings profile = new Settings();
@@ -75,8 +86,71 @@ public sealed class Studio
         };
         viewport.SizeChanged += delegate { Resize(); };
 
+        // The labels are the names that Files.Validate uses in its messages.
+        Field("Отступ слева", s => s.Left, (s, v) => s.Left = v); Field("Отступ справа", s => s.Right, (s, v) => s.Right = v);
+        Field("Отступ сверху", s => s.Top, (s, v) => s.Top = v); Field("Отступ снизу", s => s.Bottom, (s, v) => s.Bottom = v);
+        Field("Отступ абзаца", s => s.Indent, (s, v) => s.Indent = v); Field("Первая строка", s => s.First, (s, v) => s.First = v);
+        Field("Интервал", s => s.Step, (s, v) => s.Step = v); Field("Буквы", s => s.Size, (s, v) => s.Size = v);
+        Field("След пера", s => s.Pen, (s, v) => s.Pen = v); Field("Наклон", s => s.Slant, (s, v) => s.Slant = v);
+        Field("Промежуток", s => s.Tracking, (s, v) => s.Tracking = v); Field("Масштаб", s => s.Scale, (s, v) => s.Scale = v);
+        Field("Сдвиг X", s => s.OffsetX, (s, v) => s.OffsetX = v); Field("Сдвиг Y", s => s.OffsetY, (s, v) => s.OffsetY = v);
+        Field("Вариант почерка", s => s.Seed, (s, v) => { Files.Range(v, int.MinValue, int.MaxValue, "Вариант почерка"); s.Seed = (int)v; });
+        Switch("Соединять буквы", s => s.Connect, (s, v) => s.Connect = v); Switch("Варианты букв", s => s.Variants, (s, v) => s.Variants = v);
+        Switch("Короткий путь", s => s.Optimize, (s, v) => s.Optimize = v); Switch("Оборот листа", s => s.Verso, (s, v) => s.Verso = v);
+        Switch("Линейка", s => s.GridLines, (s, v) => s.GridLines = v);
+        On("apply", delegate { Settings copy = Files.Clone(doc.Options); read(copy); Files.Validate(copy); Take(copy, true); });
+
+        On("open", delegate
+        {
+            OpenFileDialog f = new OpenFileDialog { Filter = "Документы|*.ros;*.txt;*.docx;*.pdf;*.svg;*.jpg;*.jpeg;*.png;*.bmp" };
+            if (f.ShowDialog(w) == true) Open(f.FileName);
+        });
+        On("save", delegate
+        {
+            SaveFileDialog f = new SaveFileDialog { Filter = "Проект|*.ros", FileName = System.IO.Path.ChangeExtension(doc.Name, ".ros") };
+            if (f.ShowDialog(w) != true) return;
+            Files.Atomic(f.FileName, Files.Json().Serialize(doc)); Done("Проект сохранён");
+        });
+        On("export", delegate
+        {
+            // Export refuses a route that is invalid or changed since it was built.
+            if (route == null) throw new InvalidOperationException("Проверьте маршрут заново.");
+            string svg = Files.Export(route);
+            SaveFileDialog f = new SaveFileDialog { Filter = "Рисунок|*.svg", FileName = System.IO.Path.ChangeExtension(doc.Name, ".svg") };
+            if (f.ShowDialog(w) != true) return;
+            Files.Atomic(f.FileName, svg); Done("SVG сохранён");
+        });
+        On("fit", delegate { Fit(true); });
+        On("shift", delegate { Fit(false); });
+
         Show();
         Relayout();
+        if (file != null) Open(file);
+    }
+
+    /// <summary>
+    /// Adds a labelled box of the settings form; a comma is a decimal sign, as in Tools.Place.
+    /// </summary>
+    void Field(string label, Func<Settings, double> get, Action<Settings, double> set)
+    {
+        StackPanel box = new StackPanel { Margin = new Thickness(0, 2, 8, 3) };
+        TextBox field = new TextBox();
+        box.Children.Add(new TextBlock { Text = label, FontSize = 12 }); box.Children.Add(field); form.Children.Add(box);
+        show += delegate { field.Text = get(doc.Options).ToString("0.#####"); };
+        read += delegate(Settings s)
+        {
+            double v;
+            if (!double.TryParse(field.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) throw new IOException("Введите число в каждое поле.");
+            set(s, v);
+        };
+    }
+
+    void Switch(string label, Func<Settings, bool> get, Action<Settings, bool> set)
+    {
+        CheckBox box = new CheckBox { Content = label, Margin = new Thickness(0, 2, 12, 2) };
+        switches.Children.Add(box);
+        show += delegate { box.IsChecked = get(doc.Options); };
+        read += delegate(Settings s) { set(s, box.IsChecked == true); };
     }
 
     /// <summary>
@@ -105,6 +179,57 @@ public sealed class Studio
         return slot.Token;
     }
 
+    void Done(string text)
+    {
+        check.Visibility = Visibility.Visible; status.Text = text;
+        Motion.Confirm(check, status);
+    }
+
+    InkPage Shown()
+    {
+        if (doc.Page < 0 || doc.Page >= pages.Count) throw new InvalidOperationException("Страница ещё не готова.");
+        return pages[doc.Page];
+    }
+
+    /// <summary>
+    /// Takes checked settings, saves them as the profile and lays out again, or only rebuilds the
+    /// route when the change cannot move the letters.
+    /// </summary>
+    void Take(Settings s, bool again)
+    {
+        doc.Options = s; Title();
+        if (again) Relayout(); else Rebuild();
+        Files.Atomic(Files.Notebook, Files.Json().Serialize(s));
+    }
+
+    /// <summary>
+    /// Fit scales the shown page into the field; without scale it only moves the drawing there.
+    /// </summary>
+    void Fit(bool scale)
+    {
+        Settings copy = Files.Clone(doc.Options);
+        Planner.Fit(Shown(), copy, scale);
+        Take(copy, false);
+    }
+
+    /// <summary>
+    /// Loads a file off the UI thread; the loaded document replaces the current one.
+    /// </summary>
+    async void Open(string path)
+    {
+        CancellationToken token = Renew(ref load);
+        Settings options = doc.Options; bool drawing = trace.IsChecked == true;
+        Busy(true);
+        try
+        {
+            Document d = await Task.Run(() => Files.Load(path, options, drawing, token));
+            if (token.IsCancellationRequested) return;
+            doc = d; Hand.ClearCache(); Show(); Relayout();
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { if (!token.IsCancellationRequested) { Busy(false); MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); } }
+    }
+
     void Busy(bool on)
     {
         busy.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
@@ -112,13 +237,19 @@ public sealed class Studio
     }
 
     /// <summary>
-    /// Puts the document into the editor and the title.
+    /// Puts the document into the editor, and its names and settings into the title and the form.
     /// </summary>
     void Show()
     {
         quiet = true; editor.Text = doc.Text; quiet = false;
         editor.IsReadOnly = doc.IsImage();
+        Title();
+    }
+
+    void Title()
+    {
         w.Title = doc.Name + "  ·  " + doc.Options.Profile + "  ·  Росчерк";
+        show();
     }
 
     void Resize() { sheet.SizeTo(viewport.ActualWidth, viewport.ActualHeight, zoom); }
@@ -193,12 +324,7 @@ public sealed class Studio
             if (!doc.IsImage()) notes.Add("Под последней строкой " + page.Remaining.ToString("0.#") + " мм");
             if (!string.IsNullOrEmpty(doc.Note)) notes.Add(doc.Note);
             note.Text = string.Join("  ·  ", notes);
-            if (q.Valid)
-            {
-                check.Visibility = Visibility.Visible;
-                status.Text = "Маршрут проверен · " + q.Total.ToString("0") + " мм пути";
-                Motion.Confirm(check, status);
-            }
+            if (q.Valid) Done("Маршрут проверен · " + q.Total.ToString("0") + " мм пути");
             else
             {
                 check.Visibility = Visibility.Collapsed;
