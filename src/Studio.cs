@@ -4,7 +4,8 @@
  * text lays it out again in the background (Hand.Layout, or Svg.Parse for an image document),
  * lists the pages and builds the route of the shown page (Planner.Build) into a SheetView. Only
  * the newest layout and route are applied: an older run is cancelled and dropped silently.
- * Settings change only through a checked copy (Take), which is then saved as the profile.
+ * Settings change only through a checked copy (Take), which is then saved as the profile. The
+ * virtual bench stands in for the machine: a timer plays it, answering each packet in order.
  * Buttons show their handler's errors as a message box with the base message, as Tools does.
  */
 using System;
@@ -16,6 +17,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Microsoft.Win32;
 using Path = System.Windows.Shapes.Path;
 
@@ -31,6 +33,18 @@ public sealed class Studio
     readonly TextBlock status, note;
     readonly Panel form, switches;
     readonly CheckBox trace;
+    readonly Button play, benchStart, benchPause, benchResume, benchStop;
+    readonly TextBlock benchState;
+    readonly DispatcherTimer player = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
+    readonly System.Diagnostics.Stopwatch played = new System.Diagnostics.Stopwatch();
+    /// <summary>
+    /// The simulated machine answers one packet every Tick milliseconds.
+    /// </summary>
+    const int Tick = 50;
+    static readonly string[] Phases = { "Канал закрыт", "Нужна проверка", "Готов к пуску", "Идёт передача", "Пауза", "Остановка", "Остановлено", "Сбой", "Выполнено" };
+    readonly VirtualWire wire;
+    readonly SimTransfer transfer;
+    readonly DispatcherTimer machine = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Tick) };
     readonly SheetView sheet = new SheetView();
     Document doc;
     List<InkPage> pages = new List<InkPage>();
@@ -75,7 +89,7 @@ public sealed class Studio
 
         editor.GotFocus += delegate { Motion.Focus(line, true); };
         editor.LostFocus += delegate { Motion.Focus(line, false); };
-        editor.TextChanged += delegate { if (quiet) return; doc.Text = editor.Text; Relayout(); };
+        editor.TextChanged += delegate { if (quiet) return; Changed(); doc.Text = editor.Text; Relayout(); };
         pageList.SelectionChanged += delegate { Pick(); };
         errors.SelectionChanged += delegate
         {
@@ -122,10 +136,131 @@ public sealed class Studio
         });
         On("fit", delegate { Fit(true); });
         On("shift", delegate { Fit(false); });
+        On("zoomIn", delegate { Zoom(1.25); });
+        On("zoomOut", delegate { Zoom(1 / 1.25); });
+        On("turn", delegate
+        {
+            Settings copy = Files.Clone(doc.Options); copy.Turn = (copy.Turn + 1) % 4;
+            double before = sheet.Width;
+            // The turned sheet starts a quarter turn back at its old width and eases into place.
+            Take(copy, false, delegate { Motion.TurnSheet(sheet, viewport, -90, before / sheet.Height); });
+        });
+        View("grid", v => sheet.GridVisible = v); View("margins", v => sheet.Margins = v); View("position", v => sheet.Position = v);
+        View("envelope", v => sheet.Envelope = v); View("marks", v => sheet.Marks = v); View("jumps", v => sheet.Jumps = v);
+        play = On("play", delegate
+        {
+            if (player.IsEnabled) { Halt(); return; }
+            if (route == null || route.Ink.Count == 0) return;
+            played.Restart(); player.Start(); Caption("Остановить");
+        });
+        player.Tick += delegate
+        {
+            // About 40 mm of route a second, from 3 to 40 seconds for the page.
+            sheet.Progress = Math.Min(1, played.Elapsed.TotalSeconds / Math.Max(3, Math.Min(40, route.Total / 40)));
+            sheet.InvalidateVisual();
+            if (sheet.Progress >= 1) Halt();
+        };
+
+        On("place", delegate
+        {
+            Settings copy = Files.Clone(doc.Options);
+            if (!Tools.Place(w, copy)) return;
+            wire.ProfileVersion = copy.Machine.Revision;
+            Take(copy, true);
+        });
+        On("hand", delegate { Settings copy = Files.Clone(doc.Options); if (Tools.HandEdit(w, copy)) Take(copy, true); });
+        On("report", delegate { Tools.Report(w, "Отчёт о странице", Report()); });
+        On("device", delegate { Tools.Device(w, false).ShowDialog(); });
+
+        wire = new VirtualWire(8, doc.Options.Machine.Revision) { SupportsAbort = true };
+        transfer = new SimTransfer(wire, 5000);
+        benchState = (TextBlock)w.FindName("benchState");
+        benchStart = On("benchStart", delegate
+        {
+            wire.ProfileVersion = doc.Options.Machine.Revision;
+            bool ok = transfer.Link();
+            if (ok) ok = transfer.Review(route, Ask("Перо стоит в исходной точке стенда?"), Ask("Лист лежит и привязан, как на схеме?")) && transfer.Start();
+            Bench();
+            if (!ok) throw new InvalidOperationException(transfer.Reason);
+            machine.Start();
+        });
+        benchPause = On("benchPause", delegate { transfer.Pause(); Bench(); });
+        benchResume = On("benchResume", delegate { transfer.Resume(Ask("Лист и перо на месте? Продолжить передачу?")); Bench(); });
+        benchStop = On("benchStop", delegate { transfer.Stop(); Bench(); });
+        machine.Tick += delegate
+        {
+            transfer.Advance(Tick);
+            if (transfer.Phase == SimPhase.Stopping) transfer.Receive(wire.Epoch, 0, SimReply.StopConfirmed);
+            else if (transfer.Accepted < transfer.Issued) transfer.Receive(wire.Epoch, transfer.Accepted + 1, SimReply.Accepted);
+            else if (transfer.Executed < transfer.Accepted) transfer.Receive(wire.Epoch, transfer.Executed + 1, SimReply.Executed);
+            Bench();
+        };
 
         Show();
         Relayout();
         if (file != null) Open(file);
+    }
+
+    bool Ask(string question) { return MessageBox.Show(w, question, "Росчерк", MessageBoxButton.YesNo) == MessageBoxResult.Yes; }
+
+    bool Active() { return transfer.Phase == SimPhase.Running || transfer.Phase == SimPhase.Paused || transfer.Phase == SimPhase.Stopping; }
+
+    /// <summary>
+    /// Any change of the document, page or settings voids a running transfer.
+    /// </summary>
+    void Changed() { if (Active()) { transfer.Invalidate(); Bench(); } }
+
+    /// <summary>
+    /// Shows the transfer's state; the machine's timer runs only while the transfer is active.
+    /// </summary>
+    void Bench()
+    {
+        bool active = Active();
+        if (!active) machine.Stop();
+        benchState.Text = Phases[(int)transfer.Phase] + " · выполнено " + transfer.Executed + " из " + transfer.Issued + (transfer.Reason == "" ? "" : " · " + transfer.Reason);
+        benchStart.IsEnabled = !active; benchPause.IsEnabled = transfer.Phase == SimPhase.Running;
+        benchResume.IsEnabled = transfer.Phase == SimPhase.Paused; benchStop.IsEnabled = benchPause.IsEnabled || benchResume.IsEnabled;
+    }
+
+    void View(string name, Action<bool> set)
+    {
+        CheckBox box = (CheckBox)w.FindName(name);
+        set(box.IsChecked == true);
+        // The backdrop is cached until SizeTo.
+        box.Click += delegate { set(box.IsChecked == true); Resize(); };
+    }
+
+    void Zoom(double by)
+    {
+        double old = zoom;
+        zoom = Math.Max(.25, Math.Min(8, zoom * by));
+        Resize(); Motion.ScaleSheet(sheet, old / zoom);
+    }
+
+    void Caption(string text) { play.Content = text; Motion.Caption(play); }
+
+    void Halt() { player.Stop(); sheet.Progress = 0; sheet.InvalidateVisual(); Caption("Воспроизвести"); }
+
+    string Report()
+    {
+        InkPage page = Shown();
+        if (route == null) throw new InvalidOperationException("Проверьте маршрут заново.");
+        Func<double, string> mm = v => v.ToString("0.##") + " мм";
+        List<string> t = new List<string>
+        {
+            "Страница " + (doc.Page + 1) + " из " + pages.Count + "   ·   строк " + page.Rows + "   ·   элементов " + page.Elements,
+            "Штрихов " + route.Ink.Count + " (до объединения " + route.Initial + ", стыков " + route.Pairs + ")",
+            "Письмо " + mm(route.Draw) + "   ·   переезды " + mm(route.Travel) + " (без оптимизации " + mm(route.RawTravel) + ")",
+            "Подход " + mm(route.Approach) + "   ·   парковка " + mm(route.Park) + "   ·   всего " + mm(route.Total),
+            "Точная длина рисунка " + mm(page.ExactLength) + "   ·   под последней строкой " + mm(page.Remaining),
+            "Команды SVG: " + (page.Commands.Count == 0 ? "—" : string.Join(", ", page.Commands.Select(c => c.Key + " " + c.Value))),
+            ""
+        };
+        t.AddRange(page.Warnings);
+        t.Add(route.Valid ? "Маршрут проверен." : "Ошибки маршрута:");
+        t.AddRange(route.Errors.Select(e => e.ToString()));
+        if (route.FirstFault != null) t.Add("Первое нарушение: " + route.FirstFault);
+        return string.Join(Environment.NewLine, t);
     }
 
     /// <summary>
@@ -195,10 +330,11 @@ public sealed class Studio
     /// Takes checked settings, saves them as the profile and lays out again, or only rebuilds the
     /// route when the change cannot move the letters.
     /// </summary>
-    void Take(Settings s, bool again)
+    void Take(Settings s, bool again, Action then = null)
     {
+        Changed();
         doc.Options = s; Title();
-        if (again) Relayout(); else Rebuild();
+        if (again) Relayout(); else Rebuild(then);
         Files.Atomic(Files.Notebook, Files.Json().Serialize(s));
     }
 
@@ -224,7 +360,7 @@ public sealed class Studio
         {
             Document d = await Task.Run(() => Files.Load(path, options, drawing, token));
             if (token.IsCancellationRequested) return;
-            doc = d; Hand.ClearCache(); Show(); Relayout();
+            Changed(); doc = d; Hand.ClearCache(); Show(); Relayout();
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { if (!token.IsCancellationRequested) { Busy(false); MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); } }
@@ -298,6 +434,7 @@ public sealed class Studio
         int after = pageList.SelectedIndex;
         if (after < 0 || after >= pages.Count) return;
         Motion.PageIndicator(pageList, shown, after);
+        if (!placing) Changed();
         shown = after; doc.Page = after;
         if (!placing && !doc.IsImage()) editor.CaretIndex = Math.Min(editor.Text.Length, pages[after].Start);
         Rebuild();
@@ -312,6 +449,7 @@ public sealed class Studio
         if (doc.Page < 0 || doc.Page >= pages.Count) return;
         CancellationToken token = Renew(ref build);
         InkPage page = pages[doc.Page]; Settings options = doc.Options;
+        if (player.IsEnabled) Halt();
         try
         {
             Route q = await Task.Run(() => Planner.Build(page, options, token));
