@@ -78,9 +78,9 @@ public static class Files {
  static string Word(string file,CancellationToken token){if(new FileInfo(file).Length>64L<<20)throw new InvalidDataException("Большой DOCX, сохраните текст отдельно.");
   using(var zip=ZipFile.OpenRead(file)){var entry=zip.GetEntry("word/document.xml");if(entry==null||entry.Length>12000000)throw new InvalidDataException("Проверьте формат DOCX и размер документа.");
   using(var stream=entry.Open())using(var xml=XmlReader.Create(stream,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=12000000})){
-   // Matches by local name, so namespace prefixes do not matter: t gives its text, tab four
-   // spaces, a br with any attribute valued page a form feed, other br CRLF.
-   var body=XDocument.Load(xml).Root.Elements().First(a=>a.Name.LocalName=="body");var output=new StringBuilder();Func<XElement,string> cell=node=>string.Concat(node.Descendants().Select(a=>a.Name.LocalName=="t"?a.Value:a.Name.LocalName=="tab"?"    ":a.Name.LocalName=="br"?(a.Attributes().Any(t=>t.Value=="page")?"\f":"\r\n"):""));
+   // Matches by local name, so namespace prefixes do not matter: t gives its text, a tab (not a
+   // tab stop under tabs) four spaces, a br with any attribute valued page a form feed, other br CRLF.
+   var body=XDocument.Load(xml).Root.Elements().First(a=>a.Name.LocalName=="body");var output=new StringBuilder();Func<XElement,string> cell=node=>string.Concat(node.Descendants().Select(a=>a.Name.LocalName=="t"?a.Value:a.Name.LocalName=="tab"&&a.Parent.Name.LocalName!="tabs"?"    ":a.Name.LocalName=="br"?(a.Attributes().Any(t=>t.Value=="page")?"\f":"\r\n"):""));
    // Only top-level paragraphs and tables are read; each table row becomes one line with cells
    // joined by "  |  ", and cancellation is checked per body element.
    foreach(var child in body.Elements()){token.ThrowIfCancellationRequested();if(child.Name.LocalName=="tbl"){foreach(var row in child.Elements().Where(a=>a.Name.LocalName=="tr"))output.AppendLine(string.Join("  |  ",row.Elements().Where(a=>a.Name.LocalName=="tc").Select(cell)));}else if(child.Name.LocalName=="p")output.AppendLine(cell(child));}return output.ToString().TrimEnd('\r','\n');}}
