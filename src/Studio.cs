@@ -177,7 +177,9 @@ public sealed class Studio
         benchState = (TextBlock)w.FindName("benchState");
         benchStart = On("benchStart", delegate
         {
-            wire.ProfileVersion = doc.Options.Machine.Revision;
+            // Each run starts on a fresh simulated fixture, so packets that a fault left queued do
+            // not block the link.
+            wire.ProfileVersion = doc.Options.Machine.Revision; wire.ResetFixture();
             bool ok = transfer.Link();
             if (ok) ok = transfer.Review(route, Ask("Перо стоит в исходной точке стенда?"), Ask("Лист лежит и привязан, как на схеме?")) && transfer.Start();
             Bench();
