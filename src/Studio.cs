@@ -290,19 +290,16 @@ public sealed class Studio
         read += delegate(Settings s) { set(s, box.IsChecked == true); };
     }
 
-    /// <summary>
-    /// Runs fn and shows its error over the window, so an input check can stop a handler by
-    /// throwing.
-    /// </summary>
-    void Guard(Action fn)
-    {
-        try { fn(); } catch (Exception ex) { MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); }
-    }
+    void Say(Exception ex) { MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); }
 
+    /// <summary>
+    /// Joins a button to fn and shows fn's error over the window, so an input check can stop a
+    /// handler by throwing.
+    /// </summary>
     Button On(string name, Action fn)
     {
         Button b = (Button)w.FindName(name);
-        b.Click += delegate { Guard(fn); };
+        b.Click += delegate { try { fn(); } catch (Exception ex) { Say(ex); } };
         return b;
     }
 
@@ -365,7 +362,7 @@ public sealed class Studio
             Changed(); doc = d; Hand.ClearCache(); Show(); Relayout();
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { if (!token.IsCancellationRequested) { Busy(false); MessageBox.Show(w, ex.GetBaseException().Message, "Росчерк"); } }
+        catch (Exception ex) { if (!token.IsCancellationRequested) { Busy(false); Say(ex); } }
     }
 
     void Busy(bool on)
