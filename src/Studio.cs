@@ -413,7 +413,8 @@ public sealed class Studio
             int caret = editor.CaretIndex;
             int index = d.IsImage() ? Math.Min(Math.Max(0, d.Page), pages.Count - 1) : pages.FindIndex(p => caret >= p.Start && caret < p.End);
             if (index < 0) index = pages.Count - 1;
-            placing = true;
+            // Clearing the selection first makes the new one a change even when the index stays.
+            placing = true; pageList.SelectedIndex = -1;
             pageList.ItemsSource = pages.Select((p, i) => "Страница " + (i + 1)).ToList();
             pageList.SelectedIndex = index;
             placing = false;
