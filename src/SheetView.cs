@@ -84,7 +84,7 @@ public class SheetView : FrameworkElement
         // than 60 by 90, with a floor of 0.005 before factor. For example, a 210 by 297 world in
         // an 870 by 1207 area gives min(4, 4) = 4.
         zoom = Math.Max(.005, Math.Min(Math.Max(60, width - 30) / world.Width, Math.Max(90, height - 19) / world.Height)) * factor;
-        // The extra 20 and 16 match the 10 and 7 pixel offsets in OnRender.
+        // The extra 20 and 16 pixels leave room for the 10 and 7 pixel offsets in OnRender.
         Width = Math.Min(24000, world.Width * zoom + 20);
         Height = Math.Min(24000, world.Height * zoom + 16);
         InvalidateVisual();
