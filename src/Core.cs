@@ -9,28 +9,15 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Management;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using Forms = System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
-using System.Xml.Linq;
-using Path = System.IO.Path;
-using Encoding = System.Text.Encoding;
 
 public static class Pdf {
   /// <summary>

@@ -15,7 +15,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows;
 using System.Xml;
 using System.Xml.Linq;
 
