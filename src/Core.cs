@@ -129,7 +129,7 @@ public static class Pdf {
         // The cap is shared across pages: with 499000 characters already collected, a page
         // reporting 2000 is refused.
         int count = FPDFText_CountChars(text); Check(count >= 0 && count <= 500000 - result.Length, "Слишком большой текст. Разделите документ.");
-        var page_text = new StringBuilder();
+        var pageText = new StringBuilder();
         for (int i = 0; i < count; i++) {
           // Cancellation is checked once every 256 characters.
           if ((i & 255) == 0) cancel.ThrowIfCancellationRequested();
@@ -138,11 +138,11 @@ public static class Pdf {
           // char.ConvertFromUtf32 from throwing; control codes below 32 other than tab, LF and CR
           // are dropped, and values above 0xFFFF append a surrogate pair.
           if (code == 0 || code > 0x10FFFF || (code >= 0xD800 && code <= 0xDFFF)) code = 0xFFFD;
-          if (code >= 32 || code == 9 || code == 10 || code == 13) page_text.Append(char.ConvertFromUtf32((int)code));
+          if (code >= 32 || code == 9 || code == 10 || code == 13) pageText.Append(char.ConvertFromUtf32((int)code));
         }
         // Line endings become \n and trailing newlines are cut so pages are separated by exactly
         // one blank line.
-        string normal = page_text.ToString().Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n');
+        string normal = pageText.ToString().Replace("\r\n", "\n").Replace('\r', '\n').TrimEnd('\n');
         Check(!string.IsNullOrWhiteSpace(normal), "На странице " + number + " нет текстового слоя. Для сканов и рисунков выберите трассировку.");
         if (number > 1) result.Append("\n\n");
         result.Append(normal);

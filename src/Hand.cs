@@ -228,20 +228,20 @@ public static class Hand
             if (old != null && old.Shapes.TryGetValue(id, out cached)) return Cache.Shapes[id] = cached;
 
             string key = direct ? source.Substring(i, count) : ch.ToString();
-            List<Glyph> source2 = null;
-            bool custom = s.Custom != null && s.Custom.TryGetValue(key, out source2);
+            List<Glyph> variants = null;
+            bool custom = s.Custom != null && s.Custom.TryGetValue(key, out variants);
             var item = new Letter { Code = ch };
             // Custom glyphs take precedence over the built-in alphabet. A missing letter gets a
             // 3.6 factor advance and a warning text but no strokes, and it is cached like any
             // other.
-            if (!custom && !HandAlphabet.Set.TryGetValue(key, out source2))
+            if (!custom && !HandAlphabet.Set.TryGetValue(key, out variants))
             {
                 item.Step = factor * 3.6;
                 item.Missing = "Нет глифа «" + key + "» (U+" + code.ToString("X4") + ").";
                 return Cache.Shapes[id] = item;
             }
 
-            var glyph = source2[roll % source2.Count];
+            var glyph = variants[roll % variants.Count];
             bool cyrillic = (ch >= 'а' && ch <= 'я') || ch == 'ё';
             bool jitter = s.Variants && char.IsLetter(ch) && !custom;
             // With jitter, each value shifts at most 11 steps either way. Vertical scale shifts by
@@ -456,9 +456,9 @@ public static class Hand
         /// <summary>
         /// Gives the baseline y of a page row; Fits keeps that row's descent above bottom.
         /// </summary>
-        double Last(int line) { return first + step * line; }
+        double Baseline(int line) { return first + step * line; }
 
-        bool Fits(int index, int line) { return Last(line) + rows[index].Row.Low <= bottom + 1e-8; }
+        bool Fits(int index, int line) { return Baseline(line) + rows[index].Row.Low <= bottom + 1e-8; }
 
         /// <summary>
         /// Packs slices into pages greedily: a page's first row is always taken, and later rows
@@ -536,7 +536,7 @@ public static class Hand
                     // Remaining is the space from the last ink down to the bottom margin. For
                     // example, H 297, Bottom 20, last baseline 250, Low 3 and Pen 0.5 give
                     // 297-20-250-3-0.25 = 23.75.
-                    page.Remaining = s.H - s.Bottom - Last(page.Rows - 1) - rows[i - 1].Row.Low - s.Pen / 2;
+                    page.Remaining = s.H - s.Bottom - Baseline(page.Rows - 1) - rows[i - 1].Row.Low - s.Pen / 2;
                     packed.Page = page;
                 }
                 pages.Add(packed.Page); Cache.Pages.Add(packed);
@@ -547,7 +547,7 @@ public static class Hand
         void Render(Row row, int ln, InkPage page)
         {
             token.ThrowIfCancellationRequested();
-            double y = Last(ln);
+            double y = Baseline(ln);
             // Stroke of the previous letter's first line when that letter can exit, so a joined
             // letter can continue it.
             Stroke openStroke = null;

@@ -294,13 +294,13 @@ internal static class Motion
             double held = Math.Pow(1 - p, 3);
             double angle = total * held * Math.PI / 180;
             double cos = Math.Abs(Math.Cos(angle)), sine = Math.Abs(Math.Sin(angle));
-            double around = (sheet.Width - 18) * cos + (sheet.Height - 14) * sine;
-            double each = (sheet.Height - 14) * cos + (sheet.Width - 18) * sine;
+            double turnedWidth = (sheet.Width - 18) * cos + (sheet.Height - 14) * sine;
+            double turnedHeight = (sheet.Height - 14) * cos + (sheet.Width - 18) * sine;
             // Uses the rotated bounding box of the sheet less its margins. For example, with a
             // 400×300 sheet body, a 400×300 viewport area and an angle of 90°, fit is min(400/300,
             // 300/400) = 0.75.
-            double fit = Math.Min((viewport.ActualWidth - 6) / around,
-                (viewport.ActualHeight - 6) / each);
+            double fit = Math.Min((viewport.ActualWidth - 6) / turnedWidth,
+                (viewport.ActualHeight - 6) / turnedHeight);
             // At p = 1 the angle is 0, and the size check above ensures fit ≥ 1, so the last key
             // frame is 1 and matches the base scale when the animation stops.
             double scale = Math.Min(1 + (factor - 1) * held, fit);

@@ -123,17 +123,17 @@ public static class Planner
         foreach (var s in paths)
         {
             cancel.ThrowIfCancellationRequested();
-            double line = s.Error;
+            double error = s.Error;
             // Each point is widened by half the pen width, the stroke's Error and, on an active
             // machine, Uncertainty / K before the Paper and Safe tests.
-            double toolMargin = s.Width * .5 + line + (f.M.Active ? f.M.Uncertainty / f.M.K : 0);
+            double toolMargin = s.Width * .5 + error + (f.M.Active ? f.M.Uncertainty / f.M.K : 0);
             bool first = true;
             foreach (Point p in s.P)
             {
                 Box(q, f.Paper, p, toolMargin, s.Line, "Выход за бумагу");
                 Box(q, f.Safe, p, toolMargin, s.Line, "Выход за поле");
                 // производственная допускная трубка вступает в зону зажима уже после касания бумаги
-                Move(q, at, p, s.Line, !first, first ? 0 : line);
+                Move(q, at, p, s.Line, !first, first ? 0 : error);
                 first = false;
                 at = p;
             }
@@ -143,7 +143,7 @@ public static class Planner
 
     static List<Stroke> Improve(List<Stroke> input)
     {
-        var seed = new List<Stroke>();
+        var merged = new List<Stroke>();
         Stroke prev = null;
         foreach (Stroke s in input)
         {
@@ -157,10 +157,10 @@ public static class Planner
                 prev.Error = Math.Max(prev.Error, s.Error);
                 continue;
             }
-            seed.Add(prev = s);
+            merged.Add(prev = s);
         }
-        int n = seed.Count;
-        if (n < 2) return seed;
+        int n = merged.Count;
+        if (n < 2) return merged;
         // Stroke order stays fixed, and dynamic programming picks only a direction per stroke.
         // cost[k] is the least pen-up distance so far with the current stroke forward (0) or
         // reversed (1). from[i, k] records whether stroke i−1 was reversed on that best path.
@@ -169,12 +169,12 @@ public static class Planner
         var cost = new double[] { 0, double.PositiveInfinity };
         for (int i = 1; i < n; i++)
         {
-            Stroke a = seed[i - 1], b = seed[i];
+            Stroke a = merged[i - 1], b = merged[i];
             // Reversal is offered only inside a run of three joinable strokes of one "svg|" group;
             // elsewhere next[1] stays infinite.
-            bool lock2 = i < n - 1 && b.Join && b.Group.StartsWith("svg|") && a.Group == b.Group && b.Group == seed[i + 1].Group && a.Join && seed[i + 1].Join;
+            bool reversible = i < n - 1 && b.Join && b.Group.StartsWith("svg|") && a.Group == b.Group && b.Group == merged[i + 1].Group && a.Join && merged[i + 1].Join;
             var next = new double[] { double.PositiveInfinity, double.PositiveInfinity };
-            for (int old = 0; old <= (lock2 ? 1 : 0); old++)
+            for (int old = 0; old <= (reversible ? 1 : 0); old++)
             {
                 Point start = old == 0 ? b.P[0] : End(b);
                 // равные выборы предпочитают сохранить исходный файл: оптимизация не переписывает документ без причины
@@ -186,30 +186,30 @@ public static class Planner
         int at = n - 1, state = 0;
         for (; at >= 0; at--)
         {
-            if (state == 1) seed[at].P.Reverse();
+            if (state == 1) merged[at].P.Reverse();
             state = from[at, state];
         }
-        return seed;
+        return merged;
     }
 
     public static Route Build(InkPage pg, Settings s, System.Threading.CancellationToken cancel)
     {
         var f = new Frame(s); var m = s.Machine; var q = new Route { F = f };
         var raw = new List<Stroke>();
-        foreach (Stroke p0 in pg.Paths)
+        foreach (Stroke source in pg.Paths)
         {
             cancel.ThrowIfCancellationRequested();
-            if (p0.P.Count < 2) continue;
-            var st = new Stroke { Line = p0.Line, Group = p0.Group, Join = p0.Join, Width = Math.Max(s.Pen, p0.Width * s.Scale), Error = p0.Error * s.Scale, P = new List<Point>(p0.P.Count) };
-            foreach (Point raw0 in p0.P)
+            if (source.P.Count < 2) continue;
+            var st = new Stroke { Line = source.Line, Group = source.Group, Join = source.Join, Width = Math.Max(s.Pen, source.Width * s.Scale), Error = source.Error * s.Scale, P = new List<Point>(source.P.Count) };
+            foreach (Point original in source.P)
             {
-                Point p = f.Place(raw0);
+                Point p = f.Place(original);
                 if (!(Math.Abs(p.X) < 1e6) || !(Math.Abs(p.Y) < 1e6)) throw new InvalidDataException("Некорректная координата.");
                 st.P.Add(p);
             }
             // A stroke starting exactly at the previous end adds 0 to RawTravel and counts as one
             // pair.
-            if (raw.Count > 0) { double same = Len(End(raw[raw.Count - 1]), st.P[0]); q.RawTravel += same; if (same == 0) q.Pairs++; }
+            if (raw.Count > 0) { double gap = Len(End(raw[raw.Count - 1]), st.P[0]); q.RawTravel += gap; if (gap == 0) q.Pairs++; }
             raw.Add(st);
         }
         q.Initial = raw.Count;

@@ -139,8 +139,8 @@ public class SheetView : FrameworkElement
         d.DrawDrawing(backdrop);
         if (Progress == 0 || Progress >= 1)
         {
-            foreach (var por in dark)
-                d.DrawGeometry(null, Line(Ink, Math.Max(por.Item2, .91 * u)), por.Item1);
+            foreach (var pair in dark)
+                d.DrawGeometry(null, Line(Ink, Math.Max(pair.Item2, .91 * u)), pair.Item1);
         }
         else
         {

@@ -428,7 +428,7 @@ public static class Svg {
           case 'L': last = s.XY(offset); Segment(last); break;
           case 'H': last.X = offset.X + s.Number(); Segment(last); break;
           case 'V': last.Y = offset.Y + s.Number(); Segment(last); break;
-          case 'C': case 'S': { Point c1 = c == 'C' ? s.XY(offset) : ((previousCurve == 'C' || previousCurve == 'S') ? last + (last - previous) : last), c0 = previous = s.XY(offset); Point end = s.XY(offset); Cubic(c1, c0, end); last = end; } break;
+          case 'C': case 'S': { Point control1 = c == 'C' ? s.XY(offset) : ((previousCurve == 'C' || previousCurve == 'S') ? last + (last - previous) : last), control2 = previous = s.XY(offset); Point end = s.XY(offset); Cubic(control1, control2, end); last = end; } break;
           // The quadratic is raised to a cubic whose control points lie two thirds of the way from
           // each end toward the quadratic control point, so Cubic handles both.
           case 'Q': case 'T': { Point mid = previous = c == 'Q' ? s.XY(offset) : ((previousCurve == 'Q' || previousCurve == 'T') ? last + (last - previous) : last); Point end = s.XY(offset); Cubic(last + (previous - last) * 2 / 3, end + (previous - end) * 2 / 3, end); last = end; break; }
@@ -463,7 +463,7 @@ public static class Svg {
       Point p = Last; Point[] q = { style.T.Apply(u), style.T.Apply(v), style.T.Apply(w) };
       var cuts = new List<double>(); BezierExtrema(cuts, p.X, q[0].X, q[1].X, q[2].X); BezierExtrema(cuts, p.Y, q[0].Y, q[1].Y, q[2].Y); cuts.Sort();
       double from = 0;
-      foreach (double cut in cuts) { if (cut <= from) continue; double u2 = (cut - from) / (1 - from); Point a = Mix(p, q[0], u2), b = Mix(q[0], q[1], u2), c = Mix(q[1], q[2], u2), d = Mix(a, b, u2), e = Mix(b, c, u2), f = Mix(d, e, u2); Flatten(p, a, d, f, 0); p = f; q[0] = e; q[1] = c; from = cut; }
+      foreach (double cut in cuts) { if (cut <= from) continue; double split = (cut - from) / (1 - from); Point a = Mix(p, q[0], split), b = Mix(q[0], q[1], split), c = Mix(q[1], q[2], split), d = Mix(a, b, split), e = Mix(b, c, split), f = Mix(d, e, split); Flatten(p, a, d, f, 0); p = f; q[0] = e; q[1] = c; from = cut; }
       Flatten(p, q[0], q[1], q[2], 0); stroke.Error = Tolerance;
     }
     /// <summary>
@@ -530,7 +530,7 @@ public static class Svg {
         double to = start + sweep * cut; int pieces = (int)Math.Ceiling(Math.Abs(to - from) / step);
         // The last point is the transformed endpoint b itself, so the next command starts exactly
         // there. A duplicate cut yields zero pieces and adds nothing.
-        for (int i = 1; i <= pieces; i++) { double a2 = from + (to - from) * i / pieces, a1 = from + (to - from) * (i - 1) / pieces; page.ExactLength += Integrate(speed, a1, a2); AddPoint(cut == 1 && i == pieces ? style.T.Apply(b) : center + Math.Cos(a2) * U + Math.Sin(a2) * V); }
+        for (int i = 1; i <= pieces; i++) { double end = from + (to - from) * i / pieces, begin = from + (to - from) * (i - 1) / pieces; page.ExactLength += Integrate(speed, begin, end); AddPoint(cut == 1 && i == pieces ? style.T.Apply(b) : center + Math.Cos(end) * U + Math.Sin(end) * V); }
         from = to;
       }
       stroke.Error = Tolerance;

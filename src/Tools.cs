@@ -21,20 +21,19 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 using Side = System.Windows.Controls.Dock;
-using tb = System.Windows.Controls.TextBox;
 
 public static class Tools {
 /// <summary>
 /// Parses a colour string such as "#162C3C" through BrushConverter; a malformed string throws.
 /// </summary>
-static Brush paint(string c) { return (Brush)new BrushConverter().ConvertFromString(c); }
+static Brush Paint(string c) { return (Brush)new BrushConverter().ConvertFromString(c); }
 /// <summary>
 /// Creates the common dialog window; the size asked for is only a preferred size.
 /// </summary>
 static Window Modal(Window owner, string title, double w, double h) {
  // Width and height are capped to the work area minus 10 and 12 pixels, so 820 on a 800-wide work
  // area gives 790, while MinWidth 480 and MinHeight 368 still apply.
- Window d = new Window { Title = title + "  ·  Росчерк", FontFamily = new FontFamily("Segoe UI"), FontSize = 14, Foreground = paint("#162C3C"), Width = Math.Min(w, SystemParameters.WorkArea.Width - 10), Height = Math.Min(h, SystemParameters.WorkArea.Height - 12), WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner, Background = Brushes.White, UseLayoutRounding = true, MinWidth = 480, MinHeight = 368 };
+ Window d = new Window { Title = title + "  ·  Росчерк", FontFamily = new FontFamily("Segoe UI"), FontSize = 14, Foreground = Paint("#162C3C"), Width = Math.Min(w, SystemParameters.WorkArea.Width - 10), Height = Math.Min(h, SystemParameters.WorkArea.Height - 12), WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner, Background = Brushes.White, UseLayoutRounding = true, MinWidth = 480, MinHeight = 368 };
  // Merging the owner's resources gives the dialog the same implicit styles as its owner; with no
  // owner it centres on the screen instead.
  if (owner != null) { d.Owner = owner; d.Resources.MergedDictionaries.Add(owner.Resources); }
@@ -52,7 +51,7 @@ static TextBlock Text(string text, double size = 14) { return new TextBlock { Te
 /// Adds a button to host; important buttons get the teal fill. Exceptions from fn are caught here
 /// and shown over the button's window, so a handler can stop halfway simply by throwing.
 /// </summary>
-static Button Act(Panel host, string title, Action fn, bool important = false) { Button b = new Button { Content = title, MinHeight = 31, Margin = new Thickness(0, 4, 6, 3), Padding = new Thickness(10, 4, 10, 4) }; if (important) { b.Background = paint("#00776B"); b.Foreground = Brushes.White; } b.Click += delegate { try { fn(); } catch (Exception ex) { MessageBox.Show(Window.GetWindow(b), ex.GetBaseException().Message, "Росчерк"); } }; host.Children.Add(b); return b; }
+static Button Act(Panel host, string title, Action fn, bool important = false) { Button b = new Button { Content = title, MinHeight = 31, Margin = new Thickness(0, 4, 6, 3), Padding = new Thickness(10, 4, 10, 4) }; if (important) { b.Background = Paint("#00776B"); b.Foreground = Brushes.White; } b.Click += delegate { try { fn(); } catch (Exception ex) { MessageBox.Show(Window.GetWindow(b), ex.GetBaseException().Message, "Росчерк"); } }; host.Children.Add(b); return b; }
 /// <summary>
 /// Sets the dock side before adding; in a DockPanel the last child added fills whatever space is
 /// left.
@@ -67,7 +66,7 @@ static DockPanel Body(Window d, string title) { DockPanel p = new DockPanel { Ma
 /// Read-only, wrapping, borderless text box used for long report text; it scrolls vertically when
 /// the text overflows.
 /// </summary>
-static tb Area(string text) { return new tb { IsReadOnly = true, Text = text, Background = paint("#F4F8FA"), TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalContentAlignment = VerticalAlignment.Top, Padding = new Thickness(13), BorderThickness = new Thickness(0), Margin = new Thickness(0, 8, 4, 6) }; }
+static TextBox Area(string text) { return new TextBox { IsReadOnly = true, Text = text, Background = Paint("#F4F8FA"), TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalContentAlignment = VerticalAlignment.Top, Padding = new Thickness(13), BorderThickness = new Thickness(0), Margin = new Thickness(0, 8, 4, 6) }; }
 public static void Report(Window owner, string title, string text) {
  // The button row is docked to the bottom before the text area is added, so the text area is the
  // last child and fills the rest of the window.
@@ -77,7 +76,7 @@ public static void Report(Window owner, string title, string text) {
 /// window itself.
 /// </summary>
 public static Window Device(Window owner, bool run) {
- Window d = Modal(owner, "Диагностика Хорус Neo", 790, 650); DockPanel body = Body(d, "Хорус Neo   ·   автономный режим"); Dock(body, Text("Передача отключена. Нужны подтверждённые протокол, ноль, оси, пределы хода и процедура остановки. Здесь можно прочитать список устройств Windows и профиль штатного ПО без открытия COM.", 14), Side.Top); WrapPanel buttons = new WrapPanel(); Dock(body, buttons, Side.Top); tb txt = Area("Сбор отчёта не требует перемещения каретки или запуска штатной программы."); body.Children.Add(txt);
+ Window d = Modal(owner, "Диагностика Хорус Neo", 790, 650); DockPanel body = Body(d, "Хорус Neo   ·   автономный режим"); Dock(body, Text("Передача отключена. Нужны подтверждённые протокол, ноль, оси, пределы хода и процедура остановки. Здесь можно прочитать список устройств Windows и профиль штатного ПО без открытия COM.", 14), Side.Top); WrapPanel buttons = new WrapPanel(); Dock(body, buttons, Side.Top); TextBox txt = Area("Сбор отчёта не требует перемещения каретки или запуска штатной программы."); body.Children.Add(txt);
  // json holds the last successfully collected report and is null whenever there is nothing to
  // save. save and scan are declared first because the lambdas below refer to them before they are
  // assigned.
@@ -138,25 +137,25 @@ public static bool Place(Window owner, Settings s) {
  panel.Children.Add(Text("Измерьте от первой до одиннадцатой линии. Разделите длину на 10 и введите шаг сетки в миллиметрах. Если разворот не помещается, работайте по одной странице.", 14));
  // Maps each numeric box to the setter that writes its parsed value back; read walks these pairs
  // in the order they were added.
- Dictionary<tb, Action<double>> fields = new Dictionary<tb, Action<double>>();
+ Dictionary<TextBox, Action<double>> fields = new Dictionary<TextBox, Action<double>>();
  // Adds a UniformGrid with n columns to the form and returns it as the host for the next fields.
  Func<int, Panel> stack = delegate(int n) { UniformGrid grid = new UniformGrid { Columns = n }; panel.Children.Add(grid); return grid; };
  Action<Panel, string, double, Action<double>> add = delegate(Panel host, string label, double value, Action<double> setter) {
   // Each box starts with its value in up to five decimals, for example 5.25 shows as "5.25" and 10
   // as "10".
-  StackPanel box = new StackPanel { Margin = new Thickness(0, 2, 9, 3) }; box.Children.Add(Text(label, 12)); tb field = new tb { Text = value.ToString("0.#####") }; fields.Add(field, setter); box.Children.Add(field); host.Children.Add(box);
+  StackPanel box = new StackPanel { Margin = new Thickness(0, 2, 9, 3) }; box.Children.Add(Text(label, 12)); TextBox field = new TextBox { Text = value.ToString("0.#####") }; fields.Add(field, setter); box.Children.Add(field); host.Children.Add(box);
  };
  // The first three fields are sheet width, sheet height and grid step; the anchor lookup below
  // depends on this count.
  Panel sheet = stack(3); add(sheet, "Ширина листа", s.W, delegate(double v) { s.W = v; }); add(sheet, "Высота листа", s.H, delegate(double v) { s.H = v; }); add(sheet, "Шаг сетки", s.Grid, delegate(double v) { s.Grid = v; });
  panel.Children.Add(Text("2   Выберите опорные точки", 16));
  panel.Children.Add(Text("Вид сверху. Отсчёт на листе идёт от левого верхнего угла до поворота. Клик по листу задаёт опорную точку. Её положение на стенде задайте по X и Y. После перестановки листа повторите привязку.", 14));
- Canvas fig = new Canvas { Width = 336, Height = 208, Background = paint("#ECF3F6"), ClipToBounds = true }; DockPanel sheetBox = new DockPanel(); sheetBox.Children.Add(fig); panel.Children.Add(sheetBox);
+ Canvas fig = new Canvas { Width = 336, Height = 208, Background = Paint("#ECF3F6"), ClipToBounds = true }; DockPanel sheetBox = new DockPanel(); sheetBox.Children.Add(fig); panel.Children.Add(sheetBox);
  TextBlock note = new TextBlock { Margin = new Thickness(18, 18, 8, 0), TextWrapping = TextWrapping.Wrap, FontSize = 14 }; sheetBox.Children.Add(note);
  Panel anchor = stack(4); add(anchor, "Лист X", m.AnchorX, delegate(double v) { m.AnchorX = v; }); add(anchor, "Лист Y", m.AnchorY, delegate(double v) { m.AnchorY = v; });
  // Picks the sheet anchor boxes by position among the fields added so far (three sheet fields,
  // then these two), so a click on the diagram can update them.
- tb ax = fields.Keys.ElementAt(3); tb ay = fields.Keys.ElementAt(4);
+ TextBox ax = fields.Keys.ElementAt(3); TextBox ay = fields.Keys.ElementAt(4);
  add(anchor, "Стенд X", m.X, delegate(double v) { m.X = v; }); add(anchor, "Стенд Y", m.Y, delegate(double v) { m.Y = v; });
  // Scale and offsets of the last drawn diagram, shared by render and the click handler that
  // converts canvas pixels back to sheet millimetres.
@@ -197,14 +196,14 @@ public static bool Place(Window owner, Settings s) {
  check("Проверять виртуальный стенд и округлять маршрут", m.Active, delegate(bool v) { m.Active = v; });
  Panel stand = stack(4);
  add(stand, "Ход X", m.W, delegate(double v) { m.W = v; }); add(stand, "Ход Y", m.H, delegate(double v) { m.H = v; }); add(stand, "Запас узла", m.Margin, delegate(double v) { m.Margin = v; }); add(stand, "Погрешность", m.Uncertainty, delegate(double v) { m.Uncertainty = v; });
- Panel stand2 = stack(4);
- add(stand2, "Старт X", m.HomeX, delegate(double v) { m.HomeX = v; }); add(stand2, "Старт Y", m.HomeY, delegate(double v) { m.HomeY = v; }); add(stand2, "Парковка X", m.ParkX, delegate(double v) { m.ParkX = v; }); add(stand2, "Парковка Y", m.ParkY, delegate(double v) { m.ParkY = v; });
- Panel stand3 = stack(4);
- add(stand3, "Смещение пера X", m.ToolX, delegate(double v) { m.ToolX = v; }); add(stand3, "Смещение пера Y", m.ToolY, delegate(double v) { m.ToolY = v; }); add(stand3, "Шаг механики", m.Unit, delegate(double v) { m.Unit = v; }); add(stand3, "Коэффициент", m.K, delegate(double v) { m.K = v; });
+ Panel positions = stack(4);
+ add(positions, "Старт X", m.HomeX, delegate(double v) { m.HomeX = v; }); add(positions, "Старт Y", m.HomeY, delegate(double v) { m.HomeY = v; }); add(positions, "Парковка X", m.ParkX, delegate(double v) { m.ParkX = v; }); add(positions, "Парковка Y", m.ParkY, delegate(double v) { m.ParkY = v; });
+ Panel mechanics = stack(4);
+ add(mechanics, "Смещение пера X", m.ToolX, delegate(double v) { m.ToolX = v; }); add(mechanics, "Смещение пера Y", m.ToolY, delegate(double v) { m.ToolY = v; }); add(mechanics, "Шаг механики", m.Unit, delegate(double v) { m.Unit = v; }); add(mechanics, "Коэффициент", m.K, delegate(double v) { m.K = v; });
  check("Поменять оси местами", m.Swap, delegate(bool v) { m.Swap = v; }); check("Обратный X", m.FlipX, delegate(bool v) { m.FlipX = v; }); check("Обратный Y", m.FlipY, delegate(bool v) { m.FlipY = v; });
  check("Запретная зона зажима на стенде", m.Clamp, delegate(bool v) { m.Clamp = v; });
- Panel stand4 = stack(4);
- add(stand4, "Зажим X", m.BlockX, delegate(double v) { m.BlockX = v; }); add(stand4, "Зажим Y", m.BlockY, delegate(double v) { m.BlockY = v; }); add(stand4, "Ширина", m.BlockW, delegate(double v) { m.BlockW = v; }); add(stand4, "Высота зоны", m.BlockH, delegate(double v) { m.BlockH = v; });
+ Panel clampZone = stack(4);
+ add(clampZone, "Зажим X", m.BlockX, delegate(double v) { m.BlockX = v; }); add(clampZone, "Зажим Y", m.BlockY, delegate(double v) { m.BlockY = v; }); add(clampZone, "Ширина", m.BlockW, delegate(double v) { m.BlockW = v; }); add(clampZone, "Высота зоны", m.BlockH, delegate(double v) { m.BlockH = v; });
  Panel store = stack(4);
  add(store, "Толщина тетради", m.Book, delegate(double v) { m.Book = v; }); add(store, "Выступ корешка", m.Spine, delegate(double v) { m.Spine = v; }); add(store, "Подъём пера", m.Lift, delegate(double v) { m.Lift = v; }); add(store, "Высота зажима", m.ClipHeight, delegate(double v) { m.ClipHeight = v; });
  // Parses every box, applies it, validates the whole settings object and redraws; any failure
@@ -213,7 +212,7 @@ public static bool Place(Window owner, Settings s) {
   double v;
   // A comma is accepted as the decimal sign, so "5,5" and "5.5" both give 5.5 under the invariant
   // culture. Boxes parsed before a bad one have already been written.
-  foreach (KeyValuePair<tb, Action<double>> pair in fields) { if (!double.TryParse(pair.Key.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) throw new IOException("Введите число в каждое поле."); pair.Value(v); }
+  foreach (KeyValuePair<TextBox, Action<double>> pair in fields) { if (!double.TryParse(pair.Key.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) throw new IOException("Введите число в каждое поле."); pair.Value(v); }
   // Besides Files.Validate, the anchor must lie within the sheet: Лист X in 0..W and Лист Y in
   // 0..H.
   Files.Validate(s); Files.Range(m.AnchorX, 0, s.W, "Лист X"); Files.Range(m.AnchorY, 0, s.H, "Лист Y"); render();
@@ -232,8 +231,8 @@ public static bool Place(Window owner, Settings s) {
 public static bool HandEdit(Window owner, Settings s) {
  Window d = Modal(owner, "Свой почерк", 670, 615); DockPanel p = Body(d, "Редактор почерка"); Dock(p, Text("Введите один символ. Рисуйте мышью слева направо. Отпустите кнопку, чтобы поднять перо. Нижняя линия — базовая, верхняя задаёт высоту 3 мм. Шаг клетки 1 мм.", 14), Side.Top);
  // MaxLength 1 keeps the key to a single typed character.
- WrapPanel b = new WrapPanel(); Dock(p, b, Side.Top); TextBox ch = new tb { Text = "а", Width = 42, MaxLength = 1, Margin = new Thickness(0, 4, 8, 3) }; b.Children.Add(ch);
- Canvas canvas = new Canvas { Width = 510, Height = 300, Background = paint("#F3F8FC"), ClipToBounds = true }; TextBlock tip = Text("", 13);
+ WrapPanel b = new WrapPanel(); Dock(p, b, Side.Top); TextBox ch = new TextBox { Text = "а", Width = 42, MaxLength = 1, Margin = new Thickness(0, 4, 8, 3) }; b.Children.Add(ch);
+ Canvas canvas = new Canvas { Width = 510, Height = 300, Background = Paint("#F3F8FC"), ClipToBounds = true }; TextBlock tip = Text("", 13);
  // Bottom-docked panels stack upward in the order added: the Применить row at the very bottom, the
  // action row above it, then the tip line.
  WrapPanel act = new WrapPanel(), bottom = new WrapPanel(); Dock(p, bottom, Side.Bottom); Dock(p, act, Side.Bottom); Dock(p, tip, Side.Bottom);
@@ -265,7 +264,7 @@ public static bool HandEdit(Window owner, Settings s) {
  ch.TextChanged += delegate { variant = -1; load(); };
  // Converts a mouse point to glyph units, clamped to -2..15 in X and -7..3 in Y and rounded to
  // three decimals; the point (150, 150) becomes (3, -2).
- Func<MouseEventArgs, Point> pos = delegate(MouseEventArgs e) { Point p2 = e.GetPosition(canvas); return new Point(Math.Round(Math.Min(450, Math.Max(-60, p2.X - 60)) / 30, 3), Math.Round(Math.Min(90, Math.Max(-210, p2.Y - 210)) / 30, 3)); };
+ Func<MouseEventArgs, Point> pos = delegate(MouseEventArgs e) { Point point = e.GetPosition(canvas); return new Point(Math.Round(Math.Min(450, Math.Max(-60, point.X - 60)) / 30, 3), Math.Round(Math.Min(90, Math.Max(-210, point.Y - 210)) / 30, 3)); };
  // A press starts a new stroke that is already part of g, and capturing the mouse keeps the stroke
  // going outside the canvas.
  canvas.MouseLeftButtonDown += delegate(object o, MouseButtonEventArgs e) { dirty = true; path = new List<Point> { pos(e) }; g.Lines.Add(path); canvas.CaptureMouse(); };
@@ -312,7 +311,7 @@ public static bool HandEdit(Window owner, Settings s) {
  Act(act, "Импорт JSON", delegate { OpenFileDialog fileDialog = new OpenFileDialog { Filter = "Набор штрихов|*.json" }; if (fileDialog.ShowDialog(d) != true) return; Settings t = s.Copy(); t.Custom = Files.Json().Deserialize<Dictionary<string, List<Glyph>>>(Files.Read(fileDialog.FileName, 5000000)); Files.Validate(t); s.Custom = t.Custom; variant = -1; load(); }, false);
  // An unsaved drawing is recorded before export; if it cannot be recorded, record throws and
  // nothing is written.
- Act(act, "Экспорт JSON", delegate { if (dirty) record(); SaveFileDialog s2 = new SaveFileDialog { Filter = "Набор штрихов|*.json", FileName = "Мой почерк.json" }; if (s2.ShowDialog(d) == true) Files.Atomic(s2.FileName, Files.Json().Serialize(s.Custom)); }, false);
+ Act(act, "Экспорт JSON", delegate { if (dirty) record(); SaveFileDialog saveDialog = new SaveFileDialog { Filter = "Набор штрихов|*.json", FileName = "Мой почерк.json" }; if (saveDialog.ShowDialog(d) == true) Files.Atomic(saveDialog.FileName, Files.Json().Serialize(s.Custom)); }, false);
  // A pending drawing is stored first, then the settings are validated before the dialog closes
  // with a true result.
  Act(bottom, "Применить", delegate { if (dirty) record(); Files.Validate(s); d.DialogResult = true; }, true); Act(bottom, "Отмена", d.Close, false);
