@@ -310,12 +310,12 @@ public static class Diagnostics
         {
             Dictionary<string, object> i = o as Dictionary<string, object>;
             if (i == null || Yes(i, "isDefault") != "true") continue;
-            if (name != null) { r.Profile = "—"; return; }
+            if (name != null) { r.Profile = None; return; }
             name = Field(i, "name"); r.Profile = Filter(Field(i, "type"), "Grbl|ESP32Grbl|Marlin");
         }
         // Stops when there is no default entry, or when its type fell outside the accepted set and
         // became the dash.
-        if (name == null || r.Profile == "—") return;
+        if (name == null || r.Profile == None) return;
         string machine = null;
         // Finds the machine folder by an exact, case-sensitive comparison of subfolder names with
         // the default entry's name.

@@ -29,8 +29,7 @@ public static class Hand
     public static Glyph Sample(string ch)
     {
         List<Glyph> source;
-        var missing = new Glyph();
-        if (ch == null || !HandAlphabet.Set.TryGetValue(ch, out source)) return missing;
+        if (ch == null || !HandAlphabet.Set.TryGetValue(ch, out source)) return new Glyph();
         var first = source[0];
         var copy = new Glyph { Advance = first.Advance };
         foreach (var line in first.Lines) copy.Lines.Add(new List<Point>(line));

@@ -76,11 +76,10 @@ internal sealed class InkPlayback
             run.Start = cursor;
             run.Width = plan.Ink[cursor.Path].Width;
             run.Geometry = new StreamGeometry();
-            StreamGeometryContext out_ = run.Geometry.Open();
             // The context must be closed before Freeze, because the geometry is only filled once
             // its context is closed.
-            try { Walk(ref cursor, run.Width, Double.PositiveInfinity, out_); }
-            finally { if (out_ != null) ((IDisposable)out_).Dispose(); }
+            using (StreamGeometryContext context = run.Geometry.Open())
+                Walk(ref cursor, run.Width, double.PositiveInfinity, context);
             run.End = cursor.Distance;
             run.Geometry.Freeze();
             runs.Add(run);
@@ -175,10 +174,9 @@ internal sealed class InkPlayback
                     return Walk(ref cursor, run.Width, distance, null);
                 StreamGeometry geometry = new StreamGeometry();
                 Tip at;
-                StreamGeometryContext out_ = geometry.Open();
-                try { at = Walk(ref cursor, run.Width,
-                    distance, out_); }
-                finally { if (out_ != null) ((IDisposable)out_).Dispose(); }
+                using (StreamGeometryContext context = geometry.Open())
+                    at = Walk(ref cursor, run.Width,
+                        distance, context);
                 dc.DrawGeometry(null, pen, geometry);
                 return at;
             }

@@ -43,8 +43,7 @@ public class Settings
         // MemberwiseClone copies fields shallowly, so the copy shares the Machine instance and the
         // Custom dictionary with the original, and changing either through the copy changes the
         // original too.
-        var copy = (Settings)MemberwiseClone();
-        return copy;
+        return (Settings)MemberwiseClone();
     }
 }
 /// <summary>

@@ -450,7 +450,7 @@ public sealed class SimTransfer
 
     private bool Pump()
     {
-        while (!Current()) return Fail("Сброшена привязка плана или потерян канал.");
+        if (!Current()) return Fail("Сброшена привязка плана или потерян канал.");
         // With capacity 4, Issued 7 and Executed 3, nothing is written until another execution
         // arrives.
         while (Phase == SimPhase.Running && Issued < packets.Count &&
